@@ -23,7 +23,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         private readonly DbProviderFactory factory;
         private readonly string connectionString;
 
-        public Database(DbProviderFactory factory, string connectionString)
+        internal Database(DbProviderFactory factory, string connectionString)
         {
             this.factory = factory;
             this.connectionString = connectionString;
