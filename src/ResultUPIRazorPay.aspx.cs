@@ -69,8 +69,8 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
             strOrderID = Convert.ToString(Request.QueryString["order_id"]);
             string strErrorCode = string.Empty;
             FT.LogWriter.WriteLog("ResultUPIRazorPay.aspx", "Page_Load", "Razorpay order_id in Query parameter: " + strOrderID , "PG");
-            // An empty or missing order_id query value skips all handling, and the page is left
-            // without any status text.
+            // An empty order_id query value skips all handling, and the page is left without any
+            // status text. A missing one throws and ends in the catch below.
             if (strOrderID.Length > 0)
             {
                 Dictionary<string, string> attributes =
@@ -89,7 +89,7 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
                     // The stored request is a pipe-separated record. Index 1 is the transaction
                     // reference, 2 the buyer VPA, 3 the amount, 4 the account number, 6 the
                     // original request parameters and 15 the gateway order id. A record with fewer
-                    // than 16 fields throws, and the outer catch only logs it.
+                    // than 16 fields throws, and the outer catch logs it and shows the in-process text.
                     arrRequestQuery = strResponseString.Split('|');
                     strRequestedParameters = arrRequestQuery[6].Trim();
                     // The signature covers only the order id and payment id posted back. The
@@ -134,8 +134,8 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
 
                     string strMetadata = Convert.ToString(Request.Form["error[metadata]"]);
                     // error[metadata] must be valid JSON, otherwise JObject.Parse throws and the
-                    // page shows nothing. The order id falls back to the order_id query value when
-                    // the metadata has none.
+                    // page shows the in-process text. The order id falls back to the order_id query
+                    // value when the metadata has none.
                     JObject joMetadataObject = JObject.Parse(strMetadata);
                     if (joMetadataObject.ContainsKey("order_id") && Convert.ToString(joMetadataObject["order_id"]).Length > 0)
                     {
@@ -238,6 +238,7 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
         catch (Exception ex)
         {
             FT.LogWriter.WriteLog("ResultUPIRazorPay.aspx", "Page_Load", ex.ToString(), "PG");
+            divTransactionStatus.InnerHtml = "<p><b>Transaction is in Process, Kindly check the status in Funds Report/Funds View !!! </b></p>";
         }
 
     }
@@ -288,9 +289,11 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
         // hash is computed over those bytes.
         byte[] secretBytes = StringEncode(secret);
 
-        HMACSHA256 hashHmac = new HMACSHA256(secretBytes);
-        byte[] hashBytes = StringEncode(payload);
-        return HashEncode(hashHmac.ComputeHash(hashBytes));
+        using (HMACSHA256 hashHmac = new HMACSHA256(secretBytes))
+        {
+            byte[] hashBytes = StringEncode(payload);
+            return HashEncode(hashHmac.ComputeHash(hashBytes));
+        }
     }
 
     /// <summary>

@@ -110,9 +110,9 @@ public class ResultUPIRazorPayTests
     }
 
     [Fact]
-    public void UnknownOrderLeavesStatusEmptyAndLogsException()
+    public void UnknownOrderShowsInProcessAndLogsException()
     {
-        Assert.Equal("", PostSigned("order_unknown_" + Guid.NewGuid().ToString("N")));
+        Assert.Equal("<p><b>Transaction is in Process, Kindly check the status in Funds Report/Funds View !!! </b></p>", PostSigned("order_unknown_" + Guid.NewGuid().ToString("N")));
         Assert.Contains("Page_Load | System.IndexOutOfRangeException", Log());
     }
 
