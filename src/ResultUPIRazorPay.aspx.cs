@@ -67,7 +67,6 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
             // is kept only in the invalid-response branch, where it is not used.
             strResponseString = Convert.ToString(Session["ResponseString"]);
             strOrderID = Convert.ToString(Request.QueryString["order_id"]);
-            string strErrorCode = string.Empty;
             FT.LogWriter.WriteLog("ResultUPIRazorPay.aspx", "Page_Load", "Razorpay order_id in Query parameter: " + strOrderID , "PG");
             // An empty order_id query value skips all handling, and the page is left without any
             // status text. A missing one throws and ends in the catch below.
@@ -251,14 +250,12 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
     public bool verifyPaymentSignature(Dictionary<string, string> attributes)
     {
         /*Verifying SignatureSignature*/
-        bool valid;
         string signature = attributes["razorpay_signature"];
         string orderId = attributes["razorpay_order_id"];
         string paymentId = attributes["razorpay_payment_id"];
         string payload = String.Format("{0}|{1}", orderId, paymentId);
 
-        valid = verifySignature(payload, signature, strRazorUPISecret);
-        return valid;
+        return verifySignature(payload, signature, strRazorUPISecret);
     }
 
     /// <summary>
@@ -269,15 +266,7 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
     {
         string actualSignature = getActualSignature(payload, secret);
 
-        bool valid = actualSignature.Equals(expectedSignature);
-        if (valid)
-        {
-            return true;
-        }
-        else
-        {
-            return false;
-        }
+        return actualSignature.Equals(expectedSignature);
     }
 
     /// <summary>
@@ -326,10 +315,9 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
         try
         {
             Database dbCommon = DatabaseFactory.CreateDatabase(FT.GenericBL.GenericConfigManager.PG_CONN_STRING, true);
-            DataSet dsUpiData = new DataSet();
             // The stored procedure is expected to return two tables: the request row first, and
             // then any rows that show the order was already processed.
-            dsUpiData = dbCommon.ExecuteDataSet("stp_PGGetRazorpayRequest", strOrderID);
+            DataSet dsUpiData = dbCommon.ExecuteDataSet("stp_PGGetRazorpayRequest", strOrderID);
             if (dsUpiData.Tables[0].Rows.Count > 0)
             {
                 strResult = Convert.ToString(dsUpiData.Tables[0].Rows[0]["sRequestQuery"]);
