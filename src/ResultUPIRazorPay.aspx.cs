@@ -249,7 +249,7 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
     /// </summary>
     public bool verifyPaymentSignature(Dictionary<string, string> attributes)
     {
-        /*Verifying SignatureSignature*/
+        /*Verifying Signature*/
         string signature = attributes["razorpay_signature"];
         string orderId = attributes["razorpay_order_id"];
         string paymentId = attributes["razorpay_payment_id"];
@@ -270,7 +270,7 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
     }
 
     /// <summary>
-    // Get Actaul RazorPay signature Value Using Payload and Secret 
+    // Get Actual RazorPay signature Value Using Payload and Secret 
     /// </summary>
     private static string getActualSignature(string payload, string secret)
     {

@@ -30,7 +30,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         }
 
         /// <summary>
-        /// Runs CALL procedure(@p0, ...) and returns one table a result set.
+        /// Runs CALL procedure(@p0, ...) and returns one table per result set.
         /// </summary>
         public DataSet ExecuteDataSet(string storedProcedureName, params object[] parameterValues)
         {
