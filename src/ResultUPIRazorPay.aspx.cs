@@ -18,6 +18,8 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
     public string strRazorUPISecret=FT.GenericBL.PGConfigManager.PG_UPIRAZORPAY_SECRET;
     public string strRazorWebHook = FT.GenericBL.PGConfigManager.PG_RAZORPAY_WEBHOOK;
     public string strTransProcessed = "0";
+    // Shown when the callback is unusable or its handling fails
+    private const string strInProcessMessage = "<p><b>Transaction is in Process, Kindly check the status in Funds Report/Funds View !!! </b></p>";
 
     #region protected properties
     /// <summary>
@@ -213,7 +215,7 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
                 }
                 else if (strErrorStatus.Length > 0 && strErrorStatus == "Invalid")
                 {
-                    divTransactionStatus.InnerHtml = "<p><b>Transaction is in Process, Kindly check the status in Funds Report/Funds View !!! </b></p>";
+                    divTransactionStatus.InnerHtml = strInProcessMessage;
                 }
                 else if (strTransProcessed != "0")
                 {
@@ -237,7 +239,7 @@ public partial class PaymentGateway_ResultUPIRazorPay : System.Web.UI.Page
         catch (Exception ex)
         {
             FT.LogWriter.WriteLog("ResultUPIRazorPay.aspx", "Page_Load", ex.ToString(), "PG");
-            divTransactionStatus.InnerHtml = "<p><b>Transaction is in Process, Kindly check the status in Funds Report/Funds View !!! </b></p>";
+            divTransactionStatus.InnerHtml = strInProcessMessage;
         }
 
     }
